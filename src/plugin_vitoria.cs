@@ -909,6 +909,7 @@ namespace plugins
                 destValores.DescontoCondicionado = origValores.DescontoCondicionado;
                 destValores.DescontoCondicionadoSpecified = origValores.DescontoCondicionadoSpecified;
                 destServico.IssRetido = origServico.IssRetido;
+                destServico.ResponsavelRetencaoSpecified = origServico.ResponsavelRetencaoSpecified;
                 destServico.ResponsavelRetencao = origServico.ResponsavelRetencao;
                 destServico.ItemListaServico = origServico.ItemListaServico;
                 destServico.CodigoCnaeSpecified = origServico.CodigoCnaeSpecified;
@@ -1195,9 +1196,9 @@ namespace plugins
             //Senão, pela última nota emitida
             if (!Funcoes.FunGenericas.CarregaParamNumeroNotaPrefeitura(orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item))
             {
-                // The number goes through FunGenericas.retornaNumeroNfse only when
+                // The number goes through retornaNumeroNfse only when
                 // CarregaParamNumeroNotaPrefeitura returns false; otherwise it is sent as given.
-                dest.Faixa.NumeroNfseInicial = Funcoes.FunGenericas.retornaNumeroNfse(orig.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial);
+                dest.Faixa.NumeroNfseInicial = retornaNumeroNfse(orig.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial);
             }
             else dest.Faixa.NumeroNfseInicial= orig.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial;
            
@@ -1463,8 +1464,8 @@ namespace plugins
                     destValores.DescontoCondicionadoSpecified = origValores.DescontoCondicionadoSpecified; destValores.DescontoCondicionado = origValores.DescontoCondicionado;
                 }
                 destServico.IssRetido = origServico.IssRetido;
-                destServico.ResponsavelRetencaoSpecified = destServico.ResponsavelRetencaoSpecified;
-                destServico.ResponsavelRetencao = destServico.ResponsavelRetencao;
+                destServico.ResponsavelRetencaoSpecified = origServico.ResponsavelRetencaoSpecified;
+                destServico.ResponsavelRetencao = origServico.ResponsavelRetencao;
                 destServico.ItemListaServico = origServico.ItemListaServico;
                 destServico.CodigoCnaeSpecified = origServico.CodigoCnaeSpecified;
                 destServico.CodigoCnae = origServico.CodigoCnae;
