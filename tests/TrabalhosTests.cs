@@ -20,13 +20,10 @@ namespace plugin_vitoria.Tests
         [Fact]
         public void VersaoEUrls()
         {
-            using (Ambiente amb = new Ambiente())
-            {
-                Assert.Equal("7", example.Program.Executa("versao", null, null, null));
-                string urls = example.Program.Executa("urls", null, null, null);
-                Assert.Contains("https://wsnfse.vitoria.es.gov.br/Producao/NotaFiscalService.asmx", urls);
-                Assert.Contains("https://wsnfse.vitoria.es.gov.br/Homologacao/NotaFiscalService.asmx", urls);
-            }
+            Assert.Equal("7", example.Program.Executa("versao", null, null, null));
+            string urls = example.Program.Executa("urls", null, null, null);
+            Assert.Contains("https://wsnfse.vitoria.es.gov.br/Producao/NotaFiscalService.asmx", urls);
+            Assert.Contains("https://wsnfse.vitoria.es.gov.br/Homologacao/NotaFiscalService.asmx", urls);
         }
 
         [Fact]
