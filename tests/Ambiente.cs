@@ -17,9 +17,13 @@ namespace plugin_vitoria.Tests
     public sealed class Ambiente : IDisposable
     {
         public static readonly XNamespace Ns = "http://www.abrasf.org.br/nfse.xsd";
-        public readonly string Url;
         public readonly X509Certificate2 Certificado;
         private readonly stubs.Servidor servidor;
+
+        public string Url
+        {
+            get { return servidor.Url; }
+        }
 
         public Ambiente()
         {
@@ -28,7 +32,6 @@ namespace plugin_vitoria.Tests
             int porta = ((IPEndPoint)livre.LocalEndpoint).Port;
             livre.Stop();
             servidor = new stubs.Servidor(porta);
-            Url = "http://localhost:" + porta + "/NotaFiscalService.asmx";
             using (RSA rsa = RSA.Create(2048))
                 Certificado = new CertificateRequest("CN=Empresa Exemplo Ltda:11222333000181", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
                     .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
