@@ -41,8 +41,8 @@ namespace plugins
         ///////////////////////////////
         string gsXmlPrefeitura = "";
         /// <summary>
-        /// Set by ConverteNfse and BeltaroCancelarNfse and never cleared. While it is empty, the
-        /// city XML is not stored.
+        /// Set by ConverteNfse and BeltaroCancelarNfse, and cleared by the queries before they
+        /// convert the reply. While it is empty, the city XML is not stored.
         /// </summary>
         string gsNumeroNota = "";
 
@@ -475,6 +475,7 @@ namespace plugins
             Log.WriteLine("RESPOSTA\r\n" + respostaPrefeitura);
             // What gets stored is the edited reply text, not the bytes the city sent.
             gsXmlPrefeitura = respostaPrefeitura;
+            gsNumeroNota = "";
             //Converter a resposta da prefeitura para o objeto da NFSE e retornar
             memoryStream = new System.IO.MemoryStream(512000);
             Byte[] ComplementoRespostaBytes = System.Text.Encoding.UTF8.GetBytes(respostaPrefeitura);
@@ -498,8 +499,7 @@ namespace plugins
             if (gsNumeroNota != "")
             {
                 // This runs after the conversion because ConverteNfse is what sets gsNumeroNota.
-                // gsNumeroNota is never cleared, so when this reply holds no Nfse, the number left
-                // by an earlier call on this instance is used.
+                // It is cleared before the conversion, so a reply that holds no Nfse is not stored.
                 nfsecomum.GravaXmlPrefeitura.GravaXmlPrefeituraConsulta(envio.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item, gsNumeroNota, gsXmlPrefeitura);
             }
         }
@@ -573,6 +573,7 @@ namespace plugins
 
             Log.WriteLine("RESPOSTA\r\n" + respostaPrefeitura);
             gsXmlPrefeitura = respostaPrefeitura;
+            gsNumeroNota = "";
             //Converter a resposta da prefeitura para o objeto da NFSE e retornar
             memoryStream = new System.IO.MemoryStream(512000);
             Byte[] ComplementoResposta2Bytes = System.Text.Encoding.UTF8.GetBytes(respostaPrefeitura);
@@ -670,6 +671,7 @@ namespace plugins
 
             Log.WriteLine("RESPOSTA\r\n" + respostaPrefeitura);
             gsXmlPrefeitura = respostaPrefeitura;
+            gsNumeroNota = "";
             //Converter a resposta da prefeitura para o objeto da NFSE e retornar
             memoryStream = new System.IO.MemoryStream(512000);
             Byte[] ComplementoResposta3Bytes = System.Text.Encoding.UTF8.GetBytes(respostaPrefeitura);
@@ -784,23 +786,20 @@ namespace plugins
             
             doc.LoadXml(respostaPrefeitura);
 
-            // Numero, Cnpj and InscricaoMunicipal are matched by local name in any namespace. Each
-            // list is read at index 0, which is the first match in document order anywhere in the
-            // reply.
+            // Each element is matched by local name in any namespace, and Cpf is read when the reply
+            // has no Cnpj. Each list is read at index 0, which is the first match in document order
+            // anywhere in the reply.
             XmlNodeList Numero = doc.GetElementsByTagName("Numero", "*");
             XmlNodeList Cnpj = doc.GetElementsByTagName("Cnpj", "*");
+            if (Cnpj.Count == 0) Cnpj = doc.GetElementsByTagName("Cpf", "*");
             XmlNodeList InscricaoMunicipal = doc.GetElementsByTagName("InscricaoMunicipal", "*");
-            // This one-argument overload matches the qualified name. A prefixed element such as
-            // "ns1:DataHora" is not found here, unlike the three searches above.
-            XmlNodeList CodigoCidade = doc.GetElementsByTagName("CodigoMunicipio");
-            XmlNodeList CodigoCancelamento = doc.GetElementsByTagName("CodigoCancelamento");
-            XmlNodeList DataHora = doc.GetElementsByTagName("DataHora");
+            XmlNodeList CodigoCidade = doc.GetElementsByTagName("CodigoMunicipio", "*");
+            XmlNodeList CodigoCancelamento = doc.GetElementsByTagName("CodigoCancelamento", "*");
+            XmlNodeList DataHora = doc.GetElementsByTagName("DataHora", "*");
 
-            // Only Numero is checked. The other lists are read at [0], and XmlNodeList returns
-            // null past its end, so a reply that has Numero but lacks Cnpj (for example one that
-            // carries Cpf) throws NullReferenceException while the reply is built. The reply is
-            // rebuilt in the common layout with "Pedido" and "Confirmacao", which matches the
-            // renames made above.
+            // Numero is checked, and InscricaoMunicipal, which the request may leave out, is written
+            // only when the reply has it. The reply is rebuilt in the common layout with "Pedido"
+            // and "Confirmacao", which matches the renames made above.
             if (Numero != null && Numero.Count > 0)
             {
                 // gsNumeroNota keeps this number for later calls on the same instance. The
@@ -808,8 +807,8 @@ namespace plugins
                 gsNumeroNota = Numero[0].InnerText;
                 //Monta a mensagem de retorno como se fosse a da versão 1.1 da ABRASF, que do ponto de vista da Pref do Vitória são iguais
                 resposta = "<?xml version=\"1.0\" ?><CancelarNfseResposta xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xmlns:xsd=\"http://www.w3.org/2001/XMLSchema\" xmlns=\"http://www.abrasf.org.br/nfse.xsd\">" +
-                "<RetCancelamento><NfseCancelamento versao=\"2.00\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + Numero[0].InnerText + "</Numero><CpfCnpj><Cnpj>" + Cnpj[0].InnerText +
-                "</Cnpj></CpfCnpj><InscricaoMunicipal>" + InscricaoMunicipal[0].InnerText + "</InscricaoMunicipal><CodigoMunicipio>" + CodigoCidade[0].InnerText + "</CodigoMunicipio></IdentificacaoNfse>" +
+                "<RetCancelamento><NfseCancelamento versao=\"2.00\"><Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + Numero[0].InnerText + "</Numero><CpfCnpj><" + Cnpj[0].LocalName + ">" + Cnpj[0].InnerText +
+                "</" + Cnpj[0].LocalName + "></CpfCnpj>" + (InscricaoMunicipal.Count > 0 ? "<InscricaoMunicipal>" + InscricaoMunicipal[0].InnerText + "</InscricaoMunicipal>" : "") + "<CodigoMunicipio>" + CodigoCidade[0].InnerText + "</CodigoMunicipio></IdentificacaoNfse>" +
                 "<CodigoCancelamento>" + CodigoCancelamento[0].InnerText + "</CodigoCancelamento></InfPedidoCancelamento></Pedido><DataHora>" + DataHora[0].InnerText + "</DataHora></Confirmacao></NfseCancelamento></RetCancelamento></CancelarNfseResposta>";
 
                 //GRAVAR XML PREFEITURA
@@ -1519,7 +1518,7 @@ namespace plugins
                     // CodigoPaisSpecified is set only when a country parsed to a value above 0, so
                     // a missing or unparseable code is not emitted.
                     if (orig.Tomador.Endereco.CodigoPais != null && dest.Tomador.Endereco.CodigoPais > 0) dest.Tomador.Endereco.CodigoPaisSpecified = true;
-                    dest.Tomador.Endereco.Cep = orig.Tomador.Endereco.Cep.ToString();
+                    dest.Tomador.Endereco.Cep = orig.Tomador.Endereco.Cep?.ToString();
                 }
 
                 if (orig.Tomador.Contato != null)

@@ -38,18 +38,20 @@ namespace plugin_vitoria.Tests
         }
 
         /// <summary>Runs an operation the way the example does, on one of its sample requests.</summary>
-        public XDocument Executa(string operacao, string amostra, bool assina = true, string de = null, string para = null)
+        public XDocument Executa(string operacao, string amostra, bool assina = true, params string[] trocas)
         {
-            return XDocument.Parse(example.Program.Executa(operacao, Amostra(amostra, de, para), Url, assina ? Certificado : null));
+            return XDocument.Parse(example.Program.Executa(operacao, Amostra(amostra, trocas), Url, assina ? Certificado : null));
         }
 
-        /// <summary>The path of an example request, or of a copy with one text replaced.</summary>
-        public static string Amostra(string nome, string de = null, string para = null)
+        /// <summary>The path of an example request, or of a copy with each pair of texts replaced.</summary>
+        public static string Amostra(string nome, params string[] trocas)
         {
             string arquivo = Path.Combine(AppContext.BaseDirectory, nome);
-            if (de == null) return arquivo;
+            if (trocas.Length == 0) return arquivo;
+            string texto = File.ReadAllText(arquivo);
+            for (int i = 0; i < trocas.Length; i += 2) texto = texto.Replace(trocas[i], trocas[i + 1]);
             string copia = Path.GetTempFileName();
-            File.WriteAllText(copia, File.ReadAllText(arquivo).Replace(de, para));
+            File.WriteAllText(copia, texto);
             return copia;
         }
 

@@ -1,9 +1,12 @@
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Xml.Schema;
+using System.Xml.Serialization;
 using Funcoes;
 using nfsecomum;
+using nfsetipos;
 using Xunit;
 using static plugin_vitoria.Tests.Ambiente;
 
@@ -16,6 +19,11 @@ namespace plugin_vitoria.Tests
     public class TrabalhosTests
     {
         private const string Cnpj = "11222333000181";
+
+        private static T Le<T>(string arquivo)
+        {
+            return (T)new XmlSerializer(typeof(T)).Deserialize(new StreamReader(arquivo));
+        }
 
         [Fact]
         public void VersaoEUrls()
@@ -50,6 +58,11 @@ namespace plugin_vitoria.Tests
                 Assert.Equal("1", Valor(resposta, "Numero"));
                 // ResponsavelRetencao goes to the city and comes back in the NFS-e.
                 Assert.Equal("1", Valor(resposta, "ResponsavelRetencao"));
+
+                // A tomador's address without Cep.
+                resposta = amb.Executa("enviar-sincrono", "enviar-sincrono.xml", true, "<Cep>29010000</Cep>", "", "<Numero>3</Numero>", "<Numero>9</Numero>");
+                Assert.Equal("2", Valor(resposta, "Numero"));
+                Assert.Null(Valor(resposta.Descendants(Ns + "Tomador").Single(), "Cep"));
             }
         }
 
@@ -69,6 +82,15 @@ namespace plugin_vitoria.Tests
                 XDocument guardado = XDocument.Load(arquivo);
                 Assert.Equal("ConsultarLoteRpsResposta", guardado.Root.Name.LocalName);
                 Assert.Equal("1", Valor(guardado, "Numero"));
+
+                // On one instance, as a host keeps it, a later reply with only messages is not
+                // stored over the NFS-e of the earlier one.
+                plugins.plugin_vitoria plugin = new plugins.plugin_vitoria();
+                string texto = null;
+                plugin.BeltaroConsultarLoteRps(Le<BeltaroConsultarLoteRpsEnvio>(Amostra("consultar-lote.xml", "VT20261215-0000000001", protocolo)), amb.Url, null, ref texto);
+                plugin.BeltaroConsultarLoteRps(Le<BeltaroConsultarLoteRpsEnvio>(Amostra("consultar-lote.xml", "VT20261215-0000000001", "VT00000000-0000000000")), amb.Url, null, ref texto);
+                Assert.NotNull(Valor(XDocument.Parse(texto), "Mensagem"));
+                Assert.Equal("1", Valor(XDocument.Load(arquivo), "Numero"));
             }
         }
 
@@ -125,6 +147,18 @@ namespace plugin_vitoria.Tests
                 resposta = amb.Executa("cancelar", "cancelar.xml");
                 Assert.Null(resposta.Root.Element(Ns + "RetCancelamento"));
                 Assert.NotNull(Valor(resposta, "Mensagem"));
+
+                // A request without InscricaoMunicipal.
+                resposta = amb.Executa("cancelar", "cancelar.xml", true, "<Numero>1</Numero>", "<Numero>2</Numero>", "<InscricaoMunicipal>123456</InscricaoMunicipal>", "");
+                Assert.Equal("2", Valor(resposta, "Numero"));
+                Assert.Null(Valor(resposta, "InscricaoMunicipal"));
+
+                // A provider identified by Cpf.
+                string[] cpf = { "<Cnpj>" + Cnpj + "</Cnpj>", "<Cpf>52998224725</Cpf>", ">123456<", ">789012<" };
+                amb.Executa("enviar", "enviar.xml", true, cpf);
+                resposta = amb.Executa("cancelar", "cancelar.xml", true, cpf);
+                Assert.Equal("52998224725", Valor(resposta, "Cpf"));
+                Assert.Equal("789012", Valor(resposta, "InscricaoMunicipal"));
             }
         }
 
