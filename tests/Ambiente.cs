@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml.Linq;
+using System.Xml.Serialization;
 using Xunit;
 
 // Each test starts its own stand-in of the city's server, so the state of one never reaches
@@ -53,6 +54,12 @@ namespace plugin_vitoria.Tests
             string copia = Path.GetTempFileName();
             File.WriteAllText(copia, texto);
             return copia;
+        }
+
+        /// <summary>Reads a request or reply from its XML text.</summary>
+        public static T Le<T>(string xml)
+        {
+            return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader(xml));
         }
 
         public static string Valor(XContainer xml, string nome)

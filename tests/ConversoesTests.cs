@@ -6,6 +6,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using nfsecomum;
 using Xunit;
+using static plugin_vitoria.Tests.Ambiente;
 
 namespace plugin_vitoria.Tests
 {
@@ -16,11 +17,6 @@ namespace plugin_vitoria.Tests
     public class ConversoesTests
     {
         private readonly plugins.plugin_vitoria plugin = new plugins.plugin_vitoria();
-
-        private static T Le<T>(string xml)
-        {
-            return (T)new XmlSerializer(typeof(T)).Deserialize(new StringReader(xml));
-        }
 
         private nfse_vitoria.EnviarLoteRpsEnvio LoteDeExemplo()
         {

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Xml.Schema;
-using System.Xml.Serialization;
 using Funcoes;
 using nfsecomum;
 using nfsetipos;
@@ -19,11 +18,6 @@ namespace plugin_vitoria.Tests
     public class TrabalhosTests
     {
         private const string Cnpj = "11222333000181";
-
-        private static T Le<T>(string arquivo)
-        {
-            return (T)new XmlSerializer(typeof(T)).Deserialize(new StreamReader(arquivo));
-        }
 
         [Fact]
         public void VersaoEUrls()
@@ -87,8 +81,8 @@ namespace plugin_vitoria.Tests
                 // stored over the NFS-e of the earlier one.
                 plugins.plugin_vitoria plugin = new plugins.plugin_vitoria();
                 string texto = null;
-                plugin.BeltaroConsultarLoteRps(Le<BeltaroConsultarLoteRpsEnvio>(Amostra("consultar-lote.xml", "VT20261215-0000000001", protocolo)), amb.Url, null, ref texto);
-                plugin.BeltaroConsultarLoteRps(Le<BeltaroConsultarLoteRpsEnvio>(Amostra("consultar-lote.xml", "VT20261215-0000000001", "VT00000000-0000000000")), amb.Url, null, ref texto);
+                plugin.BeltaroConsultarLoteRps(Le<BeltaroConsultarLoteRpsEnvio>(File.ReadAllText(Amostra("consultar-lote.xml", "VT20261215-0000000001", protocolo))), amb.Url, null, ref texto);
+                plugin.BeltaroConsultarLoteRps(Le<BeltaroConsultarLoteRpsEnvio>(File.ReadAllText(Amostra("consultar-lote.xml", "VT20261215-0000000001", "VT00000000-0000000000"))), amb.Url, null, ref texto);
                 Assert.NotNull(Valor(XDocument.Parse(texto), "Mensagem"));
                 Assert.Equal("1", Valor(XDocument.Load(arquivo), "Numero"));
             }
