@@ -206,7 +206,6 @@ namespace plugins
                 //<soap:Envelope xmlns:soap="http://schemas.xmlsoap.org/soap/envelope/"><soap:Body><EnviarLoteRpsResponse xmlns="http://www.abrasf.org.br/nfse.xsd"><EnviarLoteRpsResult><ns1:ListaMensagemRetorno xmlns:ns1="http://www.abrasf.org.br/nfse.xsd"><ns1:MensagemRetorno><ns1:Codigo>L3</ns1:Codigo><ns1:Mensagem>Certificado de assinatura invalido</ns1:Mensagem></ns1:MensagemRetorno></ns1:ListaMensagemRetorno></EnviarLoteRpsResult></EnviarLoteRpsResponse></soap:Body></soap:Envelope>
                 XmlDocument xml = new XmlDocument();
                 xml.LoadXml(transmissaoResposta);
-                XmlNodeList numerolote = xml.GetElementsByTagName("Codigo", "*");
                 // Protocolo is searched at any depth and in any namespace, so it is found both in
                 // a bare EnviarLoteRpsResposta and inside a SOAP envelope like the second sample
                 // above.
@@ -377,8 +376,8 @@ namespace plugins
 
             //Converter a resposta da prefeitura para o objeto da NFSE e retornar
             memoryStream = new System.IO.MemoryStream(512000);
-            Byte[] ComplementoStr2Bytes = System.Text.Encoding.UTF8.GetBytes(respostaPrefeitura);
-            memoryStream.Write(ComplementoStr2Bytes, 0, ComplementoStr2Bytes.Length);
+            Byte[] respostaPrefeituraBytes = System.Text.Encoding.UTF8.GetBytes(respostaPrefeitura);
+            memoryStream.Write(respostaPrefeituraBytes, 0, respostaPrefeituraBytes.Length);
             memoryStream.Seek(0, System.IO.SeekOrigin.Begin);
             xmlSerializer = new XmlSerializer(typeof(nfse_vitoria.EnviarLoteRpsSincronoResposta));
             nfse_vitoria.EnviarLoteRpsSincronoResposta transmissaoRespostaPrefeitura = (nfse_vitoria.EnviarLoteRpsSincronoResposta)xmlSerializer.Deserialize(memoryStream);
@@ -478,9 +477,9 @@ namespace plugins
             gsNumeroNota = "";
             //Converter a resposta da prefeitura para o objeto da NFSE e retornar
             memoryStream = new System.IO.MemoryStream(512000);
-            Byte[] ComplementoRespostaBytes = System.Text.Encoding.UTF8.GetBytes(respostaPrefeitura);
+            Byte[] respostaPrefeituraBytes = System.Text.Encoding.UTF8.GetBytes(respostaPrefeitura);
 
-            memoryStream.Write(ComplementoRespostaBytes, 0, ComplementoRespostaBytes.Length);
+            memoryStream.Write(respostaPrefeituraBytes, 0, respostaPrefeituraBytes.Length);
             memoryStream.Seek(0, System.IO.SeekOrigin.Begin);
             xmlSerializer = new XmlSerializer(typeof(nfse_vitoria.ConsultarLoteRpsResposta));
             nfse_vitoria.ConsultarLoteRpsResposta transmissaoRespostaPrefeitura = (nfse_vitoria.ConsultarLoteRpsResposta)xmlSerializer.Deserialize(memoryStream);
@@ -576,9 +575,9 @@ namespace plugins
             gsNumeroNota = "";
             //Converter a resposta da prefeitura para o objeto da NFSE e retornar
             memoryStream = new System.IO.MemoryStream(512000);
-            Byte[] ComplementoResposta2Bytes = System.Text.Encoding.UTF8.GetBytes(respostaPrefeitura);
+            Byte[] respostaPrefeituraBytes = System.Text.Encoding.UTF8.GetBytes(respostaPrefeitura);
 
-            memoryStream.Write(ComplementoResposta2Bytes, 0, ComplementoResposta2Bytes.Length);
+            memoryStream.Write(respostaPrefeituraBytes, 0, respostaPrefeituraBytes.Length);
             memoryStream.Seek(0, System.IO.SeekOrigin.Begin);
             xmlSerializer = new XmlSerializer(typeof(nfse_vitoria.ConsultarNfseRpsResposta));
             nfse_vitoria.ConsultarNfseRpsResposta transmissaoRespostaPrefeitura = (nfse_vitoria.ConsultarNfseRpsResposta)xmlSerializer.Deserialize(memoryStream);
@@ -674,9 +673,9 @@ namespace plugins
             gsNumeroNota = "";
             //Converter a resposta da prefeitura para o objeto da NFSE e retornar
             memoryStream = new System.IO.MemoryStream(512000);
-            Byte[] ComplementoResposta3Bytes = System.Text.Encoding.UTF8.GetBytes(respostaPrefeitura);
+            Byte[] respostaPrefeituraBytes = System.Text.Encoding.UTF8.GetBytes(respostaPrefeitura);
 
-            memoryStream.Write(ComplementoResposta3Bytes, 0, ComplementoResposta3Bytes.Length);
+            memoryStream.Write(respostaPrefeituraBytes, 0, respostaPrefeituraBytes.Length);
             memoryStream.Seek(0, System.IO.SeekOrigin.Begin);
             xmlSerializer = new XmlSerializer(typeof(nfse_vitoria.ConsultarNfseFaixaResposta));
             nfse_vitoria.ConsultarNfseFaixaResposta transmissaoRespostaPrefeitura = (nfse_vitoria.ConsultarNfseFaixaResposta)xmlSerializer.Deserialize(memoryStream);
@@ -1169,10 +1168,10 @@ namespace plugins
                 nfsetipos.tcCompNfse CompNfse = new nfsetipos.tcCompNfse();
                 CompNfse.Nfse = new nfsetipos.tcNfse();
                 CompNfse.Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                nfse_vitoria.tcInfNfse tc = ((nfse_vitoria.tcCompNfse)orig.Item).Nfse.InfNfse;
+                nfse_vitoria.tcInfNfse nfseOrig = ((nfse_vitoria.tcCompNfse)orig.Item).Nfse.InfNfse;
                 nfsetipos.tcInfNfse nfseDest = CompNfse.Nfse.InfNfse;
 
-                ConverteNfse(tc, nfseDest);
+                ConverteNfse(nfseOrig, nfseDest);
 
                 dest.Item = CompNfse;
             }
