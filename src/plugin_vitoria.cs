@@ -842,11 +842,9 @@ namespace plugins
             dest.LoteRps.versao = orig.EnviarLoteRpsEnvio.LoteRps.versao;
             dest.LoteRps.NumeroLote = orig.EnviarLoteRpsEnvio.LoteRps.NumeroLote;
             dest.LoteRps.CpfCnpj = new nfse_vitoria.tcCpfCnpj();
-            // Cnpj maps to the underlying value 0 and every other choice maps to 1. The cast
-            // depends on the order of the nfse_vitoria.ItemChoiceType members, so reordering them
-            // changes the element that is emitted. The same mapping is used in every request
-            // conversion below.
-            dest.LoteRps.CpfCnpj.ItemElementName = (nfse_vitoria.ItemChoiceType)(orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+            // Cnpj stays Cnpj and every other choice becomes Cpf. The same mapping is used in
+            // every request conversion below.
+            dest.LoteRps.CpfCnpj.ItemElementName = orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_vitoria.ItemChoiceType.Cnpj : nfse_vitoria.ItemChoiceType.Cpf;
             dest.LoteRps.CpfCnpj.Item = orig.EnviarLoteRpsEnvio.LoteRps.CpfCnpj.Item;
             dest.LoteRps.InscricaoMunicipal = orig.EnviarLoteRpsEnvio.LoteRps.InscricaoMunicipal;
             dest.LoteRps.QuantidadeRps = orig.EnviarLoteRpsEnvio.LoteRps.QuantidadeRps;
@@ -935,7 +933,7 @@ namespace plugins
                 destServico.NumeroProcesso = origServico.NumeroProcesso;
                 destInfDeclaracaoPrestacaoServico.Prestador = new nfse_vitoria.tcIdentificacaoPrestador();
                 destInfDeclaracaoPrestacaoServico.Prestador.CpfCnpj = new nfse_vitoria.tcCpfCnpj();
-                destInfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName = (nfse_vitoria.ItemChoiceType)(origInfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+                destInfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName = origInfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_vitoria.ItemChoiceType.Cnpj : nfse_vitoria.ItemChoiceType.Cpf;
                 destInfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item = origInfDeclaracaoPrestacaoServico.Prestador.CpfCnpj.Item;
                 destInfDeclaracaoPrestacaoServico.Prestador.InscricaoMunicipal = origInfDeclaracaoPrestacaoServico.Prestador.InscricaoMunicipal;
                 // A Tomador object is created even when the source has none. XmlSerializer then
@@ -951,7 +949,7 @@ namespace plugins
                         if (origTomador.IdentificacaoTomador.CpfCnpj != null)
                         {
                             destTomador.IdentificacaoTomador.CpfCnpj = new nfse_vitoria.tcCpfCnpj();
-                            destTomador.IdentificacaoTomador.CpfCnpj.ItemElementName = (nfse_vitoria.ItemChoiceType)(origTomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+                            destTomador.IdentificacaoTomador.CpfCnpj.ItemElementName = origTomador.IdentificacaoTomador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_vitoria.ItemChoiceType.Cnpj : nfse_vitoria.ItemChoiceType.Cpf;
                             destTomador.IdentificacaoTomador.CpfCnpj.Item = origTomador.IdentificacaoTomador.CpfCnpj.Item;
                         }
                         destTomador.IdentificacaoTomador.InscricaoMunicipal = origTomador.IdentificacaoTomador.InscricaoMunicipal;
@@ -1086,7 +1084,7 @@ namespace plugins
             nfse_vitoria.ConsultarLoteRpsEnvio dest = new nfse_vitoria.ConsultarLoteRpsEnvio();
             dest.Prestador = new nfse_vitoria.tcIdentificacaoPrestador();
             dest.Prestador.CpfCnpj = new nfse_vitoria.tcCpfCnpj();
-            dest.Prestador.CpfCnpj.ItemElementName = (nfse_vitoria.ItemChoiceType)(orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+            dest.Prestador.CpfCnpj.ItemElementName = orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_vitoria.ItemChoiceType.Cnpj : nfse_vitoria.ItemChoiceType.Cpf;
             dest.Prestador.CpfCnpj.Item = orig.ConsultarLoteRpsEnvio.Prestador.CpfCnpj.Item;
             dest.Prestador.InscricaoMunicipal = orig.ConsultarLoteRpsEnvio.Prestador.InscricaoMunicipal;
             dest.Protocolo = orig.ConsultarLoteRpsEnvio.Protocolo;
@@ -1137,7 +1135,7 @@ namespace plugins
             nfse_vitoria.ConsultarNfseRpsEnvio dest = new nfse_vitoria.ConsultarNfseRpsEnvio();
             dest.Prestador = new nfse_vitoria.tcIdentificacaoPrestador();
             dest.Prestador.CpfCnpj = new nfse_vitoria.tcCpfCnpj();
-            dest.Prestador.CpfCnpj.ItemElementName = (nfse_vitoria.ItemChoiceType)(orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+            dest.Prestador.CpfCnpj.ItemElementName = orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_vitoria.ItemChoiceType.Cnpj : nfse_vitoria.ItemChoiceType.Cpf;
             dest.Prestador.CpfCnpj.Item = orig.ConsultarNfseRpsEnvio.Prestador.CpfCnpj.Item;
             dest.Prestador.InscricaoMunicipal = orig.ConsultarNfseRpsEnvio.Prestador.InscricaoMunicipal;
             dest.IdentificacaoRps = new nfse_vitoria.tcIdentificacaoRps();
@@ -1184,7 +1182,7 @@ namespace plugins
             nfse_vitoria.ConsultarNfseFaixaEnvio dest = new nfse_vitoria.ConsultarNfseFaixaEnvio();
             dest.Prestador = new nfse_vitoria.tcIdentificacaoPrestador();
             dest.Prestador.CpfCnpj = new nfse_vitoria.tcCpfCnpj();
-            dest.Prestador.CpfCnpj.ItemElementName = (nfse_vitoria.ItemChoiceType)(orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+            dest.Prestador.CpfCnpj.ItemElementName = orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_vitoria.ItemChoiceType.Cnpj : nfse_vitoria.ItemChoiceType.Cpf;
             dest.Prestador.CpfCnpj.Item = orig.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item;
             dest.Prestador.InscricaoMunicipal = orig.ConsultarNfseFaixaEnvio.Prestador.InscricaoMunicipal;
             dest.Faixa = new nfse_vitoria.ConsultarNfseFaixaEnvioFaixa();
@@ -1252,14 +1250,13 @@ namespace plugins
             dest.Pedido.InfPedidoCancelamento.Id = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.Id;
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse = new nfse_vitoria.tcIdentificacaoNfse();
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj = new nfse_vitoria.tcCpfCnpj();
-            dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = (nfse_vitoria.ItemChoiceType)(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? 0 : 1);
+            dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.ItemElementName == nfsetipos.ItemChoiceType.Cnpj ? nfse_vitoria.ItemChoiceType.Cnpj : nfse_vitoria.ItemChoiceType.Cpf;
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CpfCnpj.Item;
 
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.InscricaoMunicipal;
             // The number is normalized, so a 12-character number loses its first 4 characters
             // before it is sent.
-            string nnota = retornaNumeroNfse(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
-            dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = nnota;
+            dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = retornaNumeroNfse(orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero);
             dest.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.CodigoMunicipio;
             dest.Pedido.InfPedidoCancelamento.CodigoCancelamento = orig.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.CodigoCancelamento;
             // Setting Specified to true forces CodigoCancelamento to be serialized even when it
