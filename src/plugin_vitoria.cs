@@ -1514,7 +1514,7 @@ namespace plugins
                     // CodigoPaisSpecified is set only when a country parsed to a value above 0, so
                     // a missing or unparseable code is not emitted.
                     if (orig.Tomador.Endereco.CodigoPais != null && dest.Tomador.Endereco.CodigoPais > 0) dest.Tomador.Endereco.CodigoPaisSpecified = true;
-                    dest.Tomador.Endereco.Cep = orig.Tomador.Endereco.Cep?.ToString();
+                    dest.Tomador.Endereco.Cep = orig.Tomador.Endereco.Cep;
                 }
 
                 if (orig.Tomador.Contato != null)
